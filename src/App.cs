@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Alrator.CloudbowTool {
+    public partial class App : Application {
+    }
+}
