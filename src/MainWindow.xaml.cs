@@ -256,6 +256,7 @@ namespace Alrator.CloudbowTool {
 
         private void SelectDevice(PlcBasicInfo device) {
             _selectedDevice = device;
+            ClearMacAddressStackPanel();
             EnableAllControls();
         }
 
