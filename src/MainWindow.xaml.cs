@@ -52,10 +52,10 @@ namespace Alrator.CloudbowTool {
 
         private void UploadWeb(string path) {
             StartUploadingWeb();
-            var needCompresion = CompressWebCheckBox.IsChecked ?? false;
+            var needCompression = CompressWebCheckBox.IsChecked ?? false;
             Task.Run(() => {
                 try {
-                    _sharkInteraction.UploadWeb(GetConnectionSettings(), path, needCompresion);
+                    _sharkInteraction.UploadWeb(GetConnectionSettings(), path, needCompression);
                 } catch (Exception ex) {
                     HandleError(ex);
                 }
@@ -97,7 +97,7 @@ namespace Alrator.CloudbowTool {
                     HandleError(ex);
                 }
                 _settings.Save();
-                StopSearchingDeviceces(devices);
+                StopSearchingDevices(devices);
             });
         }
 
@@ -167,7 +167,7 @@ namespace Alrator.CloudbowTool {
             DisableAllControls();
         }
 
-        private void StopSearchingDeviceces(IList<PlcBasicInfo> devices) {
+        private void StopSearchingDevices(IList<PlcBasicInfo> devices) {
             Dispatcher.Invoke(() => {
                 SearchDevicesButton.Content = "Search devices";
                 ProgressBar.Value = 0;

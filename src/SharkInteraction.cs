@@ -40,11 +40,11 @@ namespace Alrator.CloudbowTool {
         }
 
         public List<PlcBasicInfo> DetectDevices(ConnectionSettings settings) {
-            var localAdresses = GetLocalAddresses();
+            var localAddresses = GetLocalAddresses();
             List<PlcBasicInfo> devices = null;
-            for (var index = 0; index < localAdresses.Count; index++) {
-                _setProgress(100 * index / localAdresses.Count);
-                var udpConnectionParameters = new UdpConnectionParameters("", 8010, localAdresses[index].ToString(), 0);
+            for (var index = 0; index < localAddresses.Count; index++) {
+                _setProgress(100 * index / localAddresses.Count);
+                var udpConnectionParameters = new UdpConnectionParameters("", 8010, localAddresses[index].ToString(), 0);
                 var udpClient = new SharkUdpClient(1500, TimeSpan.FromMilliseconds(1000), TimeSpan.FromMilliseconds(1000));
                 udpClient.Connect(udpConnectionParameters);
                 devices = udpClient.GetDevices(settings.User, settings.Password, devices, CancellationToken.None);
@@ -86,20 +86,20 @@ namespace Alrator.CloudbowTool {
                         fs.CopyTo(gZipStream);
                     }
                 }
-                var compresssed = doCompression
+                var compressed = doCompression
                     && !fs.Name.EndsWith("credentials.cfg")
                     && fs.Length > ms.Length;
                 
-                if (compresssed) {
+                if (compressed) {
                     var remoteNameWithGzipExtension = sRemoteName + GZIP_EXT;
                     if (ValidateFileName(remoteNameWithGzipExtension)) {
                         sRemoteName = remoteNameWithGzipExtension;
                     } else {
-                        compresssed = false;
+                        compressed = false;
                     }
                 }
                 var resultStream = new MemoryStream((int)fs.Length);
-                if (!compresssed) {
+                if (!compressed) {
                     fs.Position = 0;
                     fs.CopyTo(resultStream);
                 } else {
