@@ -54,25 +54,25 @@ namespace Alrator.CloudbowTool {
         }
 
         internal object UploadFile(ConnectionSettings settings, string fileName, string destFile, bool reboot, bool acceptImage) {
-            var _tcpClient = new SharkTcpClient(508, TimeSpan.FromSeconds(120), TimeSpan.FromSeconds(120), 0);
-            _tcpClient.Connect(new TcpConnectionParameters(settings.Host, settings.Port, false));
+            var tcpClient = new SharkTcpClient(508, TimeSpan.FromSeconds(120), TimeSpan.FromSeconds(120), 0);
+            tcpClient.Connect(new TcpConnectionParameters(settings.Host, settings.Port, false));
             try {
                 _setProgress(10);
-                _tcpClient.LoginExtended(settings.PlcId, settings.User, settings.Password, "");
+                tcpClient.LoginExtended(settings.PlcId, settings.User, settings.Password, "");
                 _setProgress(20);
                 using (var f = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
-                    _tcpClient.SendData(settings.PlcId, f, destFile, (uint)f.Length, DateTime.UtcNow, CancellationToken.None);
+                    tcpClient.SendData(settings.PlcId, f, destFile, (uint)f.Length, DateTime.UtcNow, CancellationToken.None);
                 }
                 _setProgress(70);
                 Thread.Sleep(1000);
                 if (reboot) {
-                    _tcpClient.RebootPlc(settings.PlcId, false);
+                    tcpClient.RebootPlc(settings.PlcId, false);
                 } else if (acceptImage) {
-                    _tcpClient.AcceptNewImageV2(settings.PlcId, true, true);
+                    tcpClient.AcceptNewImageV2(settings.PlcId, true, true);
                 }
             } finally {
-                _tcpClient.Logout(settings.PlcId);
-                _tcpClient.Disconnect();
+                tcpClient.Logout(settings.PlcId);
+                tcpClient.Disconnect();
             }
 
             _setProgress(100);
@@ -167,17 +167,17 @@ namespace Alrator.CloudbowTool {
         }
 
         public object SetMacAddress(ConnectionSettings settings, byte macIndex, ulong macAddress) {
-            var _tcpClient = new SharkTcpClient(508, TimeSpan.FromSeconds(120), TimeSpan.FromSeconds(120), 0);
-            _tcpClient.Connect(new TcpConnectionParameters(settings.Host, settings.Port, false));
+            var tcpClient = new SharkTcpClient(508, TimeSpan.FromSeconds(120), TimeSpan.FromSeconds(120), 0);
+            tcpClient.Connect(new TcpConnectionParameters(settings.Host, settings.Port, false));
             try {
                 _setProgress(10);
-                _tcpClient.Login(settings.PlcId, settings.User, settings.Password, "", 0x15);
+                tcpClient.Login(settings.PlcId, settings.User, settings.Password, "", 0x15);
                 _setProgress(30);
-                _tcpClient.SetMacAddress(settings.PlcId, macIndex, macAddress);
+                tcpClient.SetMacAddress(settings.PlcId, macIndex, macAddress);
             } finally {
                 _setProgress(80);
-                _tcpClient.Logout(settings.PlcId);
-                _tcpClient.Disconnect();
+                tcpClient.Logout(settings.PlcId);
+                tcpClient.Disconnect();
             }
             _setProgress(100);
             return true;
