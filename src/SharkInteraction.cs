@@ -117,10 +117,9 @@ namespace Alrator.CloudbowTool {
 
         private static string[] RemoveHiddenFiles(string pathPrefix, string[] files) {
             int pathPrefixLen = string.IsNullOrEmpty(pathPrefix) ? 0 : pathPrefix.Length;
-            var result = (from i in files
-                          where ((!(i.Remove(0, pathPrefixLen)).Contains("\\.")) && (!(i.Remove(0, pathPrefixLen)).Contains("/.")))
-                          select i).ToArray();
-            return result;
+            return (from i in files
+                    where !i.Remove(0, pathPrefixLen).Contains("\\.") && !i.Remove(0, pathPrefixLen).Contains("/.")
+                    select i).ToArray();
         }
 
         private static string ConvertToRemoteName(string webDirectory, string filename) {
